@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Formats.Asn1;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
@@ -78,7 +79,15 @@ internal static class Aktualisierung
         try
         {
             using var rsa = RSA.Create();
-            rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(SchluesselBase64), out _);
+            // SubjectPublicKeyInfo: the algorithm, then the key (modulus and exponent) as a bit string.
+            var spki = new AsnReader(Convert.FromBase64String(SchluesselBase64), AsnEncodingRules.DER).ReadSequence();
+            spki.ReadSequence();
+            var schluessel = new AsnReader(spki.ReadBitString(out _), AsnEncodingRules.DER).ReadSequence();
+            rsa.ImportParameters(new RSAParameters
+            {
+                Modulus = schluessel.ReadIntegerBytes().ToArray().SkipWhile(b => b == 0).ToArray(),
+                Exponent = schluessel.ReadIntegerBytes().ToArray(),
+            });
             return rsa.VerifyData(Encoding.UTF8.GetBytes(nutzlast), Convert.FromBase64String(sig),
                 HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         }

@@ -9,6 +9,5 @@ static class ApplicationConfiguration
         // These settings take effect only before the first window is created.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
 }

@@ -15,9 +15,9 @@ internal sealed class Hauptfenster : Form
 {
     private const string AppHost = "app.lanvedor-media";
     private const string Start = $"https://{AppHost}/index.html";
-    private static readonly HttpClient http = new(new SocketsHttpHandler
+    private static readonly HttpClient http = new(new HttpClientHandler
     {
-        UseProxy = false, ConnectTimeout = TimeSpan.FromMilliseconds(1500),
+        UseProxy = false,
     })
     { Timeout = TimeSpan.FromSeconds(4) };
 
