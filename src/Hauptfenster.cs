@@ -159,9 +159,9 @@ internal sealed class Hauptfenster : Form
                 // the message is sent.
                 await Task.Delay(5000);
                 var pruefung = await Aktualisierung.Pruefen();
-                // Pruefen returns an anonymous object, so its status is read by reflection. A
-                // result without a "status" property gives null and sends nothing.
-                if ((pruefung.GetType().GetProperty("status")?.GetValue(pruefung) as string) == "neu")
+                // Pruefen returns an anonymous object, so its kind is read by reflection. A
+                // result without an "ereignis" property gives null and sends nothing.
+                if ((pruefung.GetType().GetProperty("ereignis")?.GetValue(pruefung) as string) == "neu")
                     Senden(new { lanvedorAppUpdate = new
                     {
                         @event = "neuStill", version = Aktualisierung.Version,
@@ -230,10 +230,10 @@ internal sealed class Hauptfenster : Form
             {
                 var z = await Aktualisierung.Installieren(f => Senden(new { lanvedorAppUpdate = new { @event = "laden", fortschritt = f.ToString(), version = Programm.Version } }));
                 Senden(new { lanvedorAppUpdate = z });
-                // Only the status "installieren" closes the app; Environment.Exit ends the process
+                // Only the ereignis "installieren" closes the app; Environment.Exit ends the process
                 // even if closing did not. The short delay lets the last message reach the page
                 // first.
-                if ((z.GetType().GetProperty("status")?.GetValue(z) as string) == "installieren")
+                if ((z.GetType().GetProperty("ereignis")?.GetValue(z) as string) == "installieren")
                 {
                     await Task.Delay(300);
                     Close();
