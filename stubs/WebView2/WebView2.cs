@@ -1,9 +1,9 @@
 // Stand-in for the Microsoft Edge WebView2 browser engine, whose runtime cannot run on these machines.
 // Only the members that Hauptfenster uses. It renders nothing and runs no script: a navigation is
 // fetched (filtered addresses through WebResourceRequested, others with a GET) and its outcome is
-// written to standard output, as is every message the program posts. The page's side is played from
-// standard input, one line each: a JSON line is posted by the current page; "navigate URL" follows a
-// link; "newwindow URL" opens a new-window link; "fullscreen on|off"; "zoom F".
+// written to standard output, as is every zoom that is set and every message the program posts. The
+// page's side is played from standard input, one line each: a JSON line is posted by the current page;
+// "navigate URL" follows a link; "newwindow URL" opens a new-window link; "fullscreen on|off"; "zoom F".
 using System.Globalization;
 using System.Net.Http;
 using System.Text.RegularExpressions;
@@ -22,7 +22,7 @@ namespace Microsoft.Web.WebView2.WinForms
         public double ZoomFactor
         {
             get => zoom;
-            set { zoom = value; ZoomFactorChanged?.Invoke(this, EventArgs.Empty); }
+            set { zoom = value; Console.WriteLine("zoom " + value.ToString(CultureInfo.InvariantCulture)); ZoomFactorChanged?.Invoke(this, EventArgs.Empty); }
         }
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment env)
