@@ -7,7 +7,13 @@ namespace CalvoVex.Tests;
 // One test a job of the program, each through the built program as a user starts it.
 public class JobTests
 {
-    private static string Server(string adresse) => $"{{\"Server\":\"{adresse}\",\"Zuletzt\":[\"{adresse}\"]}}";
+    // The program started with the stand-in server saved, showing its page.
+    private static Lauf AufDerServerseite(Medienserver server)
+    {
+        var lauf = new Lauf(Mit($"{{\"Server\":\"{server.Adresse}\",\"Zuletzt\":[\"{server.Adresse}\"]}}"));
+        lauf.Warten($"done {server.Adresse}/ Wohnzimmer");
+        return lauf;
+    }
 
     [Fact]
     public void Start_shows_the_shell_from_malformed_settings_and_brings_the_zoom_back()
@@ -103,8 +109,7 @@ public class JobTests
     public void Bridge_saves_a_known_design_brings_the_shell_and_ends_the_program()
     {
         using var server = new Medienserver("Wohnzimmer");
-        using var lauf = new Lauf(Mit(Server(server.Adresse)));
-        lauf.Warten($"done {server.Adresse}/ Wohnzimmer");
+        using var lauf = AufDerServerseite(server);
         lauf.Senden("{\"m\":\"design\",\"d\":\"gibtsnicht\"}");
         lauf.Senden("zoom 2");
         lauf.Gespeichert("\"Zoom\": 2");
@@ -124,8 +129,7 @@ public class JobTests
     public void Update_check_answers_the_server_page()
     {
         using var server = new Medienserver("Wohnzimmer");
-        using var lauf = new Lauf(Mit(Server(server.Adresse)));
-        lauf.Warten($"done {server.Adresse}/");
+        using var lauf = AufDerServerseite(server);
         lauf.Senden("{\"m\":\"updatePruefen\"}");
         lauf.Warten("message {\"lanvedorAppUpdate\":{\"ereignis\":\"fehler\",\"text\":\"The update server cannot be reached (");
     }
@@ -134,8 +138,7 @@ public class JobTests
     public void Update_install_checks_first_and_stops_at_its_error()
     {
         using var server = new Medienserver("Wohnzimmer");
-        using var lauf = new Lauf(Mit(Server(server.Adresse)));
-        lauf.Warten($"done {server.Adresse}/");
+        using var lauf = AufDerServerseite(server);
         lauf.Senden("{\"m\":\"updateInstallieren\"}");
         lauf.Warten("message {\"lanvedorAppUpdate\":{\"ereignis\":\"fehler\",\"text\":\"The update server cannot be reached (");
         Assert.False(lauf.Beendet(1000));
@@ -144,9 +147,8 @@ public class JobTests
     [Fact]
     public void Browsing_keeps_the_server_sends_other_hosts_out_and_titles_the_window()
     {
-        var server = new Medienserver("Wohnzimmer");
-        using var lauf = new Lauf(Mit(Server(server.Adresse)));
-        lauf.Warten($"done {server.Adresse}/ Wohnzimmer");
+        using var server = new Medienserver("Wohnzimmer");
+        using var lauf = AufDerServerseite(server);
         lauf.Titel("Wohnzimmer");
         lauf.Senden("navigate http://anderswo.example/");
         lauf.Warten("cancelled http://anderswo.example/");
