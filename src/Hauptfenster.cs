@@ -141,7 +141,7 @@ internal sealed class Hauptfenster : Form
             // Abgebrochene Navigationen uebergehen; sonst die Schale mit Fehlerhinweis laden.
             else if (e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled
                      && !(cw.Source ?? "").Contains(AppHost))
-                cw.Navigate($"https://{AppHost}/index.html#fehler=" + Uri.EscapeDataString(einst.Server));
+                cw.Navigate(Start + "#fehler=" + Uri.EscapeDataString(einst.Server));
         };
         cw.DocumentTitleChanged += (_, _) => Text = cw.DocumentTitle is { Length: > 0 } t ? t : "LANVEDOR Media";
         cw.ContainsFullScreenElementChanged += (_, _) => Vollbild(cw.ContainsFullScreenElement);
@@ -223,7 +223,7 @@ internal sealed class Hauptfenster : Form
         // der geladenen Server-Seite.
         if (!(Uri.TryCreate(e.Source, UriKind.Absolute, out var herkunft) && herkunft.Host == AppHost))
         {
-            if (meld == "serverWechseln") web.CoreWebView2.Navigate($"https://{AppHost}/index.html#wechseln");
+            if (meld == "serverWechseln") web.CoreWebView2.Navigate(Start + "#wechseln");
             else if (meld == "beenden") Close();
             else if (meld == "updatePruefen") Senden(new { lanvedorAppUpdate = await Aktualisierung.Pruefen() });
             else if (meld == "updateInstallieren")
