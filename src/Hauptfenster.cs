@@ -209,16 +209,13 @@ internal sealed class Hauptfenster : Form
 
     private async Task Nachricht(CoreWebView2WebMessageReceivedEventArgs e)
     {
-        string meld;
         JsonNode? d;
-        JsonNode? p = null;
-        int id = 0;
         try
         {
             d = JsonNode.Parse(e.TryGetWebMessageAsString());
         }
         catch { return; }
-        meld = d?["m"]?.GetValue<string>() ?? "";
+        var meld = d?["m"]?.GetValue<string>() ?? "";
         // Nachrichten, die nicht von der App-Schale kommen, stammen von der Bruecke
         // der geladenen Server-Seite.
         if (!(Uri.TryCreate(e.Source, UriKind.Absolute, out var herkunft) && herkunft.Host == AppHost))
@@ -251,8 +248,8 @@ internal sealed class Hauptfenster : Form
         }
         // Shell requests carry an id that is echoed in the reply, so the page can match answers. A
         // missing id gives 0.
-        id = (int?)d?["id"]?.GetValue<int>() ?? 0;
-        p = d?["p"];
+        var id = d?["id"]?.GetValue<int>() ?? 0;
+        var p = d?["p"];
         try
         {
             object? ergebnis = meld switch
