@@ -225,7 +225,7 @@ internal sealed class Hauptfenster : Form
             else if (meld == "updatePruefen") Senden(new { lanvedorAppUpdate = await Aktualisierung.Pruefen() });
             else if (meld == "updateInstallieren")
             {
-                var z = await Aktualisierung.Installieren(f => Senden(new { lanvedorAppUpdate = new { @event = "laden", fortschritt = f.ToString(), version = Programm.Version } }));
+                var z = await Aktualisierung.Installieren(Fortschritt);
                 Senden(new { lanvedorAppUpdate = z });
                 // Only the ereignis "installieren" closes the app; Environment.Exit ends the process
                 // even if closing did not. The short delay lets the last message reach the page
