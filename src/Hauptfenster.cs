@@ -287,13 +287,13 @@ internal sealed class Hauptfenster : Form
         return u.Scheme + "://" + u.Host + (u.Scheme == "http" && port == 80 || u.Scheme == "https" && port == 443 ? "" : ":" + port);
     }
 
-    private static async Task<(string name, string va)> Status(string server, int ms)
+    private static async Task<(string name, string version)> Status(string server, int ms)
     {
         using var cts = new CancellationTokenSource(ms);
         var json = JsonNode.Parse(await http.GetStringAsync(server + "/api/status", cts.Token));
         // A reply without "version" does not count as a LANVEDOR Media server.
-        var va = json?["version"]?.GetValue<string>() ?? throw new Exception("kein LANVEDOR Media");
-        return (json?["name"]?.GetValue<string>() ?? "LANVEDOR Media", va);
+        var version = json?["version"]?.GetValue<string>() ?? throw new Exception("kein LANVEDOR Media");
+        return (json?["name"]?.GetValue<string>() ?? "LANVEDOR Media", version);
     }
 
     private async Task<object?> Pruefen(string? url)
