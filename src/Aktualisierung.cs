@@ -188,13 +188,13 @@ internal static class Aktualisierung
 
             // Weder Größe noch Herkunft aus der Angabe entscheiden allein: Quelle und
             // Zielgröße werden geprüft, und am Ende zählt die signierte Prüfsumme.
-            var nutzerAdr = new Uri(Url!);
+            var adresse = new Uri(Url!);
             HttpResponseMessage? res = null;
             for (int umleitungen = 0; ; umleitungen++)
             {
-                if (!EigeneAdresse(nutzerAdr))
+                if (!EigeneAdresse(adresse))
                     return Fehler(Programm.T("Die Umleitung führt von updates.example weg.", "The redirect leads away from updates.example."));
-                res = await http.GetAsync(nutzerAdr, HttpCompletionOption.ResponseHeadersRead);
+                res = await http.GetAsync(adresse, HttpCompletionOption.ResponseHeadersRead);
                 int code = (int)res.StatusCode;
                 // At most three redirects are followed; a fourth 3xx response is not 200 and is
                 // reported as an error.
@@ -202,7 +202,7 @@ internal static class Aktualisierung
                 {
                     // Relative Location headers resolve against the current address, and the loop
                     // start checks the result again.
-                    nutzerAdr = new Uri(nutzerAdr, res.Headers.Location);
+                    adresse = new Uri(adresse, res.Headers.Location);
                     res.Dispose();
                     continue;
                 }
